@@ -294,9 +294,9 @@ public sealed class LauncherLinkButton : Control
         for (var index = 0; index < points.Length; index++)
         {
             var next = points[(index + 1) % points.Length];
-            perimeter += MathF.Sqrt(
-                MathF.Pow(next.X - points[index].X, 2f) +
-                MathF.Pow(next.Y - points[index].Y, 2f));
+            perimeter += (float)Math.Sqrt(
+                Math.Pow(next.X - points[index].X, 2f) +
+                Math.Pow(next.Y - points[index].Y, 2f));
         }
 
         // One lap of the perimeter takes 3.6 seconds, and progress is the head's distance along
@@ -307,9 +307,9 @@ public sealed class LauncherLinkButton : Control
         {
             var start = points[index];
             var end = points[(index + 1) % points.Length];
-            var length = MathF.Sqrt(
-                MathF.Pow(end.X - start.X, 2f) +
-                MathF.Pow(end.Y - start.Y, 2f));
+            var length = (float)Math.Sqrt(
+                Math.Pow(end.X - start.X, 2f) +
+                Math.Pow(end.Y - start.Y, 2f));
             // Each edge is cut into pieces of about 3px so the fade is smooth. A 10px edge gives
             // ceil(3.33) = 4 pieces.
             var segments = Math.Max(1, (int)Math.Ceiling(length / 3f));

@@ -12,8 +12,7 @@ internal static partial class StartupMap
     private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
     private const int MaximumMapSize = 96 * 1024 * 1024;
 
-    [GeneratedRegex("(?m)^\\s*minimapUrl\\s*=\\s*\"([^\"]+)\"", RegexOptions.CultureInvariant)]
-    private static partial Regex MapUrlPattern();
+    private static Regex MapUrlPattern() => new("(?m)^\\s*minimapUrl\\s*=\\s*\"([^\"]+)\"", RegexOptions.CultureInvariant);
 
     internal static string PrepareCacheDirectory(LauncherPaths paths, out bool canImportMap)
     {
@@ -98,8 +97,8 @@ internal static partial class StartupMap
                 // The process id and GUID, with CreateNew, keep concurrent launchers from sharing
                 // a download file.
                 temporaryPath = mapPath + Environment.ProcessId + "." + Guid.NewGuid().ToString("N") + ".download";
-                await using (var source = await response.Content.ReadAsStreamAsync(linkedCancellation.Token).ConfigureAwait(false))
-                await using (var destination = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (var source = await response.Content.ReadAsStreamAsync(linkedCancellation.Token).ConfigureAwait(false))
+                using (var destination = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     var buffer = new byte[64 * 1024];
                     long total = 0;

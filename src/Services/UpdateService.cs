@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using VelnoBex.Launcher.Models;
+using VelnoBex.Launcher.Security;
 
 namespace VelnoBex.Launcher.Services;
 
@@ -65,9 +66,10 @@ public sealed class UpdateService
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var root = Path.GetPathRoot(target)?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Repair refuses a blank path, a drive root, or a path with no parent, because every entry
-        // under the target is deleted.
+        // under the target is deleted. Both are trimmed, so "/" becomes a blank target, and a root
+        // such as C:\ becomes "C:", the same text as its trimmed target.
         if (string.IsNullOrWhiteSpace(target) ||
-            string.IsNullOrWhiteSpace(root) ||
+            root is null ||
             string.Equals(target, root, StringComparison.OrdinalIgnoreCase) ||
             Directory.GetParent(target) is null)
         {
@@ -342,8 +344,8 @@ public sealed class UpdateService
             using var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             response.EnsureSuccessStatusCode();
 
-            await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using (var target = new FileStream(partialPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
+            using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using (var target = new FileStream(partialPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
             {
                 long currentFileBytes = 0;
                 while (true)
@@ -410,8 +412,8 @@ public sealed class UpdateService
         var buffer = new byte[128 * 1024];
         using var checksum = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var reportClock = Stopwatch.StartNew();
-        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-        await using (var target = new FileStream(packagePath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
+        using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+        using (var target = new FileStream(packagePath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
         {
             while (true)
             {
@@ -597,7 +599,7 @@ public sealed class UpdateService
 
         try
         {
-            await using var stream = File.OpenRead(paths.StateFile);
+            using var stream = File.OpenRead(paths.StateFile);
             return await JsonSerializer.DeserializeAsync<InstalledState>(stream, JsonOptions, cancellationToken);
         }
         catch (JsonException)
@@ -612,7 +614,7 @@ public sealed class UpdateService
         // The state is written to a temporary file and moved over the old one, so a partial write
         // never replaces a complete state file.
         var temporary = paths.StateFile + ".tmp";
-        await using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+        using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
         {
             await JsonSerializer.SerializeAsync(stream, state, JsonOptions, cancellationToken);
             await stream.FlushAsync(cancellationToken);
@@ -709,7 +711,7 @@ public sealed class UpdateService
         }
     }
 
-    private static string ResolveUnderRoot(string rootPath, string relativePath)
+    internal static string ResolveUnderRoot(string rootPath, string relativePath)
     {
         // The trailing separator keeps a sibling from passing the prefix test. With root
         // C:\a\stage, the path C:\a\stage2\x is rejected.

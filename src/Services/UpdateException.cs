@@ -1,0 +1,3 @@
+namespace VelnoBex.Launcher.Services;
+
+public sealed class UpdateException(string message) : Exception(message);
