@@ -60,7 +60,7 @@ internal sealed class LauncherForm : Form
         var folder = new LauncherOptionButton { Text = "Abrir pasta", OptionIcon = LauncherOptionIcon.Folder, Location = new Point(422, 0), Size = new Size(178, 52) };
         play.Click += (_, _) => Run(PlayAsync);
         repair.Click += (_, _) => Run(RepairAsync);
-        folder.Click += (_, _) => Run(_ =>
+        folder.Click += (_, _) => Run((_, _) =>
         {
             Directory.CreateDirectory(paths.InstallRoot);
             Process.Start(paths.InstallRoot);
@@ -162,8 +162,6 @@ internal sealed class LauncherForm : Form
             await updates.ApplyAsync(plan, progress, cancellation);
         }
     }
-
-    private void Run(Func<CancellationToken, Task> job) => Run((_, cancellation) => job(cancellation));
 
     private async void Run(Func<IProgress<UpdateProgress>, CancellationToken, Task> job)
     {

@@ -6,7 +6,7 @@ namespace VelnoBex.Launcher.Services;
 
 internal static class Endpoints
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient Http = new();
 
     internal static async Task<T> ReadAsync<T>(Uri address, string what, CancellationToken cancellation)
     {
