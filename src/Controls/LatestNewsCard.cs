@@ -63,6 +63,18 @@ public sealed class LatestNewsCard : Control
         base.OnMouseLeave(e);
     }
 
+    protected override void OnGotFocus(EventArgs e)
+    {
+        Invalidate();
+        base.OnGotFocus(e);
+    }
+
+    protected override void OnLostFocus(EventArgs e)
+    {
+        Invalidate();
+        base.OnLostFocus(e);
+    }
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         if (e.KeyCode is Keys.Enter or Keys.Space)
@@ -81,7 +93,7 @@ public sealed class LatestNewsCard : Control
         using var path = CommandPanel.RoundedRectangle(bounds, 12);
         var top = _hovered ? Color.FromArgb(241, 15, 34, 49) : Color.FromArgb(228, 8, 22, 34);
         var bottom = _hovered ? Color.FromArgb(236, 22, 45, 59) : Color.FromArgb(220, 13, 31, 45);
-        using var brush = new LinearGradientBrush(bounds, top, bottom, LinearGradientMode.Horizontal);
+        using var brush = new LinearGradientBrush(bounds, top, bottom, LinearGradientMode.Vertical);
         using var border = new Pen(
             _hovered ? Color.FromArgb(230, 229, 154, 58) : Color.FromArgb(125, 87, 124, 148),
             _hovered ? 1.5f : 1f);

@@ -48,6 +48,18 @@ public sealed class LauncherOptionButton : Control
         base.OnMouseLeave(e);
     }
 
+    protected override void OnGotFocus(EventArgs e)
+    {
+        Invalidate();
+        base.OnGotFocus(e);
+    }
+
+    protected override void OnLostFocus(EventArgs e)
+    {
+        Invalidate();
+        base.OnLostFocus(e);
+    }
+
     /// <summary>
     /// Only an enabled left press enters the pressed look. Taking focus here makes the dotted focus
     /// outline appear after a click.
@@ -121,7 +133,7 @@ public sealed class LauncherOptionButton : Control
                 ? Color.FromArgb(220, AccentColor)
                 : Color.FromArgb(120, 83, 112, 132);
 
-        using var brush = new LinearGradientBrush(bounds, topFill, bottomFill, LinearGradientMode.Horizontal);
+        using var brush = new LinearGradientBrush(bounds, topFill, bottomFill, LinearGradientMode.Vertical);
         using var pen = new Pen(border, _hovered ? 1.4f : 1f);
         e.Graphics.FillPath(brush, path);
         e.Graphics.DrawPath(pen, path);

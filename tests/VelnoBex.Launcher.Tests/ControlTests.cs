@@ -37,6 +37,39 @@ public sealed class ControlTests
         TestSite.Raise(button, "OnKeyDown", new KeyEventArgs(Keys.Enter));
     }
 
+    public static TheoryData<Func<Control>> FocusOutlined() =>
+    [
+        () => new LauncherOptionButton { Text = "Jogar" },
+        () => new LauncherLinkButton { Text = "Site" },
+        () => new LatestNewsCard { Visible = true },
+    ];
+
+    [Theory]
+    [MemberData(nameof(FocusOutlined))]
+    public void FocusChangeRepaintsTheOutline(Func<Control> create)
+    {
+        // Counted on the window thread around each call, so that queued window messages add nothing.
+        var repaints = TestSite.OnWindowThread(() =>
+        {
+            var control = create();
+            control.Size = new Size(200, 100);
+            control.CreateControl();
+            var counts = new List<int>();
+            var count = 0;
+            control.Invalidated += (_, _) => count++;
+            foreach (var method in new[] { "OnGotFocus", "OnLostFocus" })
+            {
+                count = 0;
+                TestSite.Raise(control, method, EventArgs.Empty);
+                counts.Add(count);
+            }
+
+            return counts;
+        });
+
+        Assert.All(repaints, count => Assert.NotEqual(0, count));
+    }
+
     [Theory]
     [MemberData(nameof(Controls))]
     public void PaintsARoundedShapeIntoABitmap(Func<Control> create)
