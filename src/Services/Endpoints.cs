@@ -1,12 +1,12 @@
 using System.Text.Json;
 using VelnoBex.Launcher.Configuration;
-using VelnoBex.Launcher.Storage;
 
 namespace VelnoBex.Launcher.Services;
 
 internal static class Endpoints
 {
     private static readonly HttpClient Http = new();
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     internal static async Task<T> ReadAsync<T>(Uri address, string what, CancellationToken cancellation)
     {
@@ -14,7 +14,7 @@ internal static class Endpoints
         {
             using var response = await Http.GetAsync(address, cancellation).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
-            return BinaryManifestCodec.JsonSerializer.Deserialize<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false))
+            return JsonSerializer.Deserialize<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false), JsonOptions)
                 ?? throw new JsonException();
         }
         catch (Exception exception) when (exception is HttpRequestException or JsonException)

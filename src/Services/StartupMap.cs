@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using VelnoBex.Launcher.Configuration;
-using VelnoBex.Launcher.Storage;
 
 namespace VelnoBex.Launcher.Services;
 
@@ -63,7 +62,7 @@ internal static partial class StartupMap
         try
         {
             // A missing or unreadable receipt leaves it null, which forces a full download.
-            receipt = BinaryManifestCodec.JsonSerializer.Deserialize<Receipt>(await File.ReadAllTextAsync(receiptPath, cancellation).ConfigureAwait(false));
+            receipt = JsonSerializer.Deserialize<Receipt>(await File.ReadAllTextAsync(receiptPath, cancellation).ConfigureAwait(false));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or JsonException)
         {
@@ -128,7 +127,7 @@ internal static partial class StartupMap
                 File.Move(temporaryPath, mapPath, overwrite: true);
                 // The file now belongs at mapPath, so the finally block must not delete it.
                 temporaryPath = null;
-                await File.WriteAllTextAsync(receiptPath, BinaryManifestCodec.JsonSerializer.Serialize(new Receipt(mapUrl.AbsoluteUri, response.Headers.ETag?.Tag, response.Content.Headers.LastModified, response.Content.Headers.ContentLength ?? 0, version.ToString())), linkedCancellation.Token).ConfigureAwait(false);
+                await File.WriteAllTextAsync(receiptPath, JsonSerializer.Serialize(new Receipt(mapUrl.AbsoluteUri, response.Headers.ETag?.Tag, response.Content.Headers.LastModified, response.Content.Headers.ContentLength ?? 0, version.ToString())), linkedCancellation.Token).ConfigureAwait(false);
                 return true;
             }
             finally
