@@ -116,7 +116,7 @@ public sealed class UpdateService
             var matches = false;
             // ifMissing files count as current whenever they exist and are never hashed, so local
             // edits to them are kept.
-            if (file.InstallMode == "ifMissing" && File.Exists(destination))
+            if (file.InstallMode == InstallModes.IfMissing && File.Exists(destination))
             {
                 matches = true;
             }
@@ -156,7 +156,7 @@ public sealed class UpdateService
         // ifMissing, and still on disk. Paths are compared with forward slashes and ignoring case.
         var deletions = previous?.Files
             .Where(file => !currentPaths.Contains(file.Path.Replace('\\', '/')))
-            .Where(file => file.InstallMode != "ifMissing")
+            .Where(file => file.InstallMode != InstallModes.IfMissing)
             .Where(file => File.Exists(paths.ResolveManagedPath(file.Path)))
             .ToArray() ?? Array.Empty<ManifestFile>();
         var totalFileBytes = existing.Sum(file => file.Size);
@@ -259,7 +259,7 @@ public sealed class UpdateService
                 var source = ResolveUnderRoot(stagingRoot, file.Path);
                 // This is checked again here, so an ifMissing file that has appeared since
                 // planning is left alone.
-                if (file.InstallMode == "ifMissing" && File.Exists(destination))
+                if (file.InstallMode == InstallModes.IfMissing && File.Exists(destination))
                 {
                     operationsDone++;
                     ReportInstall(progress, operationsDone, totalOperations, installStartPercent, ref lastPercent);
