@@ -194,11 +194,11 @@ public sealed class LauncherLinkButton : Control
                 // For durations of 100, 50 and 200 ms at 1000ms elapsed: 1000 mod 350 is 300,
                 // which passes frame 0 (leaving 200) and frame 1 (leaving 150), so frame 2 is
                 // shown. The last frame absorbs any remainder.
-                var totalDuration = Math.Max(_animationClock.ElapsedMilliseconds % _frameDurations.Sum(), 0L);
+                var loopElapsed = Math.Max(_animationClock.ElapsedMilliseconds % _frameDurations.Sum(), 0L);
                 var activeFrame = 0;
-                while (activeFrame < _frameDurations.Length - 1 && totalDuration >= _frameDurations[activeFrame])
+                while (activeFrame < _frameDurations.Length - 1 && loopElapsed >= _frameDurations[activeFrame])
                 {
-                    totalDuration -= _frameDurations[activeFrame++];
+                    loopElapsed -= _frameDurations[activeFrame++];
                 }
 
                 IconImage.SelectActiveFrame(FrameDimension.Time, activeFrame);

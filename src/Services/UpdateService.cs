@@ -106,8 +106,8 @@ public sealed class UpdateService
         Directory.CreateDirectory(paths.StateRoot);
 
         var previous = await LoadStateAsync(cancellationToken);
-        var existing = new List<ManifestFile>();
-        var verifiedExisting = 0;
+        var downloads = new List<ManifestFile>();
+        var verifiedFiles = 0;
         var lastProgress = -1;
         foreach (var file in manifest.Files)
         {
@@ -136,16 +136,16 @@ public sealed class UpdateService
 
             if (!matches)
             {
-                existing.Add(file);
+                downloads.Add(file);
             }
 
             // The long arithmetic keeps count*100 from overflowing. Count is nonzero here because
             // the loop is running.
-            var percent = (int)(++verifiedExisting * 100L / manifest.Files.Count);
+            var percent = (int)(++verifiedFiles * 100L / manifest.Files.Count);
             if (percent != lastProgress)
             {
                 lastProgress = percent;
-                progress?.Report(new UpdateProgress("Verificando arquivos locais...", percent, LauncherPhase.Verification, 0, 0, verifiedExisting, manifest.Files.Count));
+                progress?.Report(new UpdateProgress("Verificando arquivos locais...", percent, LauncherPhase.Verification, 0, 0, verifiedFiles, manifest.Files.Count));
             }
         }
 
@@ -159,15 +159,15 @@ public sealed class UpdateService
             .Where(file => file.InstallMode != InstallModes.IfMissing)
             .Where(file => File.Exists(paths.ResolveManagedPath(file.Path)))
             .ToArray() ?? Array.Empty<ManifestFile>();
-        var totalFileBytes = existing.Sum(file => file.Size);
+        var totalFileBytes = downloads.Sum(file => file.Size);
         // Same rule as a fresh install, applied only to the files that failed verification.
         var useFullPackage =
-            existing.Count >= 100 &&
+            downloads.Count >= 100 &&
             manifest.Package is not null &&
             manifest.Package.Size < totalFileBytes;
 
         // Without a state file, the version falls back to version/version.json, then to "0.0.0".
-        return new UpdatePlan(manifest, previous, existing, deletions, previous?.Version ?? ReadLegacyVersion(), useFullPackage);
+        return new UpdatePlan(manifest, previous, downloads, deletions, previous?.Version ?? ReadLegacyVersion(), useFullPackage);
     }
 
     public Task ApplyAsync(UpdatePlan plan, IProgress<UpdateProgress>? progress, CancellationToken cancellationToken)
